@@ -344,6 +344,15 @@ void main(){
         [DllImport("gdi32.dll")] public static extern int ChoosePixelFormat(IntPtr dc, ref PFD p);
         [DllImport("gdi32.dll")] public static extern bool SetPixelFormat(IntPtr dc, int f, ref PFD p);
         [DllImport("gdi32.dll")] public static extern bool SwapBuffers(IntPtr dc);
+        [DllImport("opengl32.dll")] public static extern IntPtr wglCreateContext(IntPtr dc);
+        [DllImport("opengl32.dll")] public static extern bool wglMakeCurrent(IntPtr dc, IntPtr rc);
+        [DllImport("opengl32.dll")] public static extern bool wglDeleteContext(IntPtr rc);
+        /// <summary>
+        /// Entry points past OpenGL 1.1 are only reachable through this, once a context is current.
+        /// </summary>
+        [DllImport("opengl32.dll")] public static extern IntPtr wglGetProcAddress(string name);
+        public const int GWL_STYLE = -16, WS_CHILD = 0x40000000;
+        public const uint PFD_DOUBLEBUFFER = 1, PFD_DRAW_TO_WINDOW = 4, PFD_SUPPORT_OPENGL = 0x20;
         /// <summary>
         /// Field order and types mirror PIXELFORMATDESCRIPTOR. nSize must be set to the marshalled
         /// size before ChoosePixelFormat.
