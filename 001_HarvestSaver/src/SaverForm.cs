@@ -17,6 +17,7 @@ namespace HarvestSaver
         private readonly Stopwatch clock = new Stopwatch();
         private readonly Timer timer = new Timer { Interval = 15 };
         private IntPtr dc, rc;
+        internal Renderer Gfx;
         private Point mouse = new Point(int.MinValue, 0);
 
         public SaverForm(IntPtr parent, Settings st)
@@ -60,6 +61,7 @@ namespace HarvestSaver
             Win.SetPixelFormat(dc, Win.ChoosePixelFormat(dc, ref pfd), ref pfd);
             rc = Win.wglCreateContext(dc);
             Win.wglMakeCurrent(dc, rc);
+            Gfx = new Renderer();
         }
 
         protected override void OnShown(EventArgs e)
@@ -76,11 +78,25 @@ namespace HarvestSaver
             // The preview's host window is gone once the settings page closes or picks another
             // screensaver.
             if (parent != IntPtr.Zero && !Win.IsWindow(parent)) { Close(); return; }
-            Pose[] poses;
-            float swoop;
-            choreo.Aspect = (float)ClientSize.Width / Math.Max(1, ClientSize.Height);
-            choreo.Evaluate(t, out poses, out swoop);
+            Gfx.Draw(choreo, t, ClientSize.Width, ClientSize.Height, Views());
             Win.SwapBuffers(dc);
+        }
+
+        /// <summary>
+        /// Each screen the window covers is drawn as a scene of its own, in GL's bottom-up
+        /// pixels; the preview is one.
+        /// </summary>
+        private Rectangle[] Views()
+        {
+            if (parent != IntPtr.Zero) return new[] { new Rectangle(Point.Empty, ClientSize) };
+            Screen[] all = Screen.AllScreens;
+            var v = new Rectangle[all.Length];
+            for (int i = 0; i < all.Length; i++)
+            {
+                Rectangle b = all[i].Bounds;
+                v[i] = new Rectangle(b.X - Left, ClientSize.Height - (b.Bottom - Top), b.Width, b.Height);
+            }
+            return v;
         }
 
         /// <summary>Only the full-screen saver ends on input; the preview leaves it to its host.</summary>
