@@ -33,16 +33,29 @@ static int on_error(Display *d, XErrorEvent *e)
     return 0;
 }
 
-/* Windows answers FALSE for a handle that is no window; X would end the process instead. */
+/* Windows answers FALSE for a handle that is no window, where X would call the process's error
+   handler (Mono's) instead: requests between trap() and untrap() report to `failed`. */
+static int (*saved)(Display *, XErrorEvent *);
+
+static void trap(void)
+{
+    saved = XSetErrorHandler(on_error);
+    failed = 0;
+}
+
+static int untrap(void)
+{
+    XSync(dpy, False);
+    XSetErrorHandler(saved);
+    return !failed;
+}
+
 static int attributes(intptr_t w, XWindowAttributes *a)
 {
     if (!display()) return 0;
-    int (*old)(Display *, XErrorEvent *) = XSetErrorHandler(on_error);
-    failed = 0;
+    trap();
     Status ok = XGetWindowAttributes(dpy, (Window)w, a);
-    XSync(dpy, False);
-    XSetErrorHandler(old);
-    return ok && !failed;
+    return untrap() && ok;
 }
 
 /* ---- user32 ---- */
@@ -72,8 +85,7 @@ intptr_t SetParent(intptr_t child, intptr_t parent)
     Window root, up, outer, *kids;
     unsigned n;
     if (!display()) return 0;
-    int (*old)(Display *, XErrorEvent *) = XSetErrorHandler(on_error);
-    failed = 0;
+    trap();
     intptr_t was = 0;
     if (XQueryTree(dpy, (Window)child, &root, &up, &kids, &n))
     {
@@ -82,10 +94,8 @@ intptr_t SetParent(intptr_t child, intptr_t parent)
         if (outer != (Window)child && XQueryTree(dpy, outer, &root, &up, &kids, &n) && kids) XFree(kids);
         was = (intptr_t)up;
         XReparentWindow(dpy, outer, parent ? (Window)parent : root, 0, 0);
-        XSync(dpy, False);
     }
-    XSetErrorHandler(old);
-    return failed ? 0 : was;
+    return untrap() ? was : 0;
 }
 
 /* Window longs are kept here as Windows keeps them: what was set is what is read back. */
@@ -112,10 +122,20 @@ int SetWindowLong(intptr_t w, int index, int value)
     return was;
 }
 
+/* The screensaver's two settings, kept for this process as Windows keeps them for the session. */
+static int saver_timeout = 600, saver_active = 1;
+
 int SystemParametersInfo(unsigned action, unsigned param, void *pv, unsigned ini)
 {
-    (void)action; (void)param; (void)pv; (void)ini;
-    return 1;
+    (void)ini;
+    switch (action)
+    {
+    case 14: *(int *)pv = saver_timeout; return 1;  /* SPI_GETSCREENSAVETIMEOUT */
+    case 15: saver_timeout = (int)param; return 1;  /* SPI_SETSCREENSAVETIMEOUT */
+    case 16: *(int *)pv = saver_active; return 1;   /* SPI_GETSCREENSAVEACTIVE */
+    case 17: saver_active = param != 0; return 1;   /* SPI_SETSCREENSAVEACTIVE */
+    }
+    return 0;
 }
 
 int SetProcessDPIAware(void) { return 1; }
@@ -139,9 +159,11 @@ int SetPixelFormat(intptr_t dc, int format, const void *pfd) { (void)pfd; return
 
 int SwapBuffers(intptr_t dc)
 {
+    /* The preview's window goes when its host closes, at any moment between two frames. */
     if (!display()) return 0;
+    trap();
     glXSwapBuffers(dpy, (GLXDrawable)dc);
-    return 1;
+    return untrap();
 }
 
 /* ---- opengl32 ---- */
