@@ -38,7 +38,9 @@ namespace HarvestSetup
 
         public static string SystemScr
         {
-            get { return Path.Combine(Environment.SystemDirectory, ScrName); }
+            // Full even where the system folder is empty (Mono), so that the preview and
+            // SCRNSAVE.EXE reach the copy from any working folder.
+            get { return Path.GetFullPath(Path.Combine(Environment.SystemDirectory, ScrName)); }
         }
         public static string AppDir
         {
