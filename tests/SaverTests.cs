@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using HarvestSaver;
 using Xunit;
@@ -128,6 +130,31 @@ namespace HarvestTests
                 Assert.Equal(45f, st.SceneSeconds);
             }
             finally { Registry.CurrentUser.DeleteSubKeyTree(Settings.Key, false); }
+        }
+
+        [Fact]
+        public void PreviewEndsWithItsHostWindow()
+        {
+            using (var host = new Form { ClientSize = new System.Drawing.Size(160, 120) })
+            {
+                host.Show();
+                Application.DoEvents();
+                string scr = typeof(Choreo).Assembly.Location;
+                using (var p = Process.Start(new ProcessStartInfo(scr, "/p " + host.Handle) { UseShellExecute = false }))
+                {
+                    try
+                    {
+                        Assert.False(p.WaitForExit(3000), "the preview ended with its host still there");
+                        host.Dispose();
+                        Application.DoEvents();
+                        Assert.True(p.WaitForExit(10000), "the preview outlived its host");
+                    }
+                    finally
+                    {
+                        if (!p.HasExited) p.Kill();
+                    }
+                }
+            }
         }
 
         [Theory]

@@ -26,7 +26,14 @@ namespace HarvestSaver
             char mode = Mode(args, out parent);
             Application.EnableVisualStyles();
             if (mode == 'c') new ConfigForm(Settings.Load()).ShowDialog();
-            else if (mode == 's' || parent != IntPtr.Zero) Application.Run(new SaverForm(parent, Settings.Load()));
+            else if (mode == 's') Application.Run(new SaverForm(parent, Settings.Load()));
+            else if (parent != IntPtr.Zero)
+            {
+                // The preview's loop has no main form: its window can go with the host's before
+                // it closes, and the saver ends the loop itself.
+                new SaverForm(parent, Settings.Load()).Show();
+                Application.Run();
+            }
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace HarvestSaver
         {
             // The preview's host window is gone once the settings page closes or picks another
             // screensaver.
-            if (parent != IntPtr.Zero && !Win.IsWindow(parent)) { Close(); return; }
+            if (parent != IntPtr.Zero && !Win.IsWindow(parent)) { Application.ExitThread(); return; }
             Gfx.Draw(choreo, t, ClientSize.Width, ClientSize.Height, Views());
             Win.SwapBuffers(dc);
         }
