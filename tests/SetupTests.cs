@@ -95,6 +95,18 @@ namespace HarvestTests
         }
 
         [Fact]
+        public void CloseButtonClosesTheSetup()
+        {
+            foreach (bool uninstall in new[] { false, true })
+                using (var f = new SetupForm(uninstall))
+                {
+                    f.Show();
+                    ((System.Windows.Forms.Button)f.CancelButton).PerformClick();
+                    Assert.True(f.IsDisposed);
+                }
+        }
+
+        [Fact]
         public void EmbeddedScreensaverIsTheBuiltOne()
         {
             using (var s = typeof(Paths).Assembly.GetManifestResourceStream(Paths.ScrName))

@@ -331,6 +331,8 @@ namespace HarvestSetup
 
             AcceptButton = primary;
             CancelButton = close;
+            // Close's DialogResult ends only a modal dialog, and Main runs this form modeless.
+            close.Click += delegate { Close(); };
             primary.Click += delegate { if (uninstallMode) DoUninstall(); else DoInstall(); };
         }
 
