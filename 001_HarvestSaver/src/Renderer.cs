@@ -77,14 +77,12 @@ namespace HarvestSaver
             const int SL = 16, ST = 10;
             var v = new List<float>();
             var idx = new List<ushort>();
-            float r = 0;
             for (int i = 0; i <= ST; i++)
                 for (int j = 0; j <= SL; j++)
                 {
                     double th = Math.PI * i / ST, ph = 2 * Math.PI * j / SL;
                     var p = new V3((float)(Math.Sin(th) * Math.Cos(ph)), (float)Math.Cos(th), (float)(Math.Sin(th) * Math.Sin(ph)));
                     v.AddRange(new[] { p.X, p.Y, p.Z, p.X, p.Y, p.Z, 0, 0, 0, material });
-                    r = Math.Max(r, p.Len);
                 }
             for (int i = 0; i < ST; i++)
                 for (int j = 0; j < SL; j++)
@@ -93,7 +91,8 @@ namespace HarvestSaver
                     // counter-clockwise seen from outside, so ObjFS's gl_FrontFacing holds there
                     idx.AddRange(new[] { (ushort)a, (ushort)(a + 1), (ushort)b, (ushort)(a + 1), (ushort)(b + 1), (ushort)b });
                 }
-            var m = new Mesh { Verts = idx.Count, Norm = 1f / r };
+            // already of unit radius, so norm leaves it as it is
+            var m = new Mesh { Verts = idx.Count, Norm = 1f };
             Gl.glGenVertexArrays(1, out m.Vao);
             Gl.glBindVertexArray(m.Vao);
             Gl.glGenBuffers(1, out m.Vbo);
