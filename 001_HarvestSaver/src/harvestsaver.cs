@@ -229,9 +229,9 @@ float noise(vec2 p){ vec2 i = floor(p), f = fract(p); f = f*f*(3.0 - 2.0*f);
     return mix(mix(h21(i), h21(i + vec2(1, 0)), f.x), mix(h21(i + vec2(0, 1)), h21(i + vec2(1, 1)), f.x), f.y); }
 float fbm(vec2 p){ float a = 0.5, s = 0.0; for (int i = 0; i < 5; i++){ s += a*noise(p); p = p*2.03 + 17.1; a *= 0.5; } return s; }
 float leafR(float a){
-    float r = 0.30;
-    r += 1.0*exp(-pow((a - 1.5708)/0.3, 2.0)) + 0.86*exp(-pow((a - 0.62)/0.3, 2.0)) + 0.86*exp(-pow((a - 2.52)/0.3, 2.0));
-    r += 0.55*exp(-pow((a + 0.35)/0.25, 2.0)) + 0.55*exp(-pow((a - 3.49)/0.25, 2.0)) + 0.55*exp(-pow((a + 2.79)/0.25, 2.0));
+    float r = 0.30;                 // GLSL leaves pow undefined for a negative base, hence abs
+    r += 1.0*exp(-pow(abs(a - 1.5708)/0.3, 2.0)) + 0.86*exp(-pow(abs(a - 0.62)/0.3, 2.0)) + 0.86*exp(-pow(abs(a - 2.52)/0.3, 2.0));
+    r += 0.55*exp(-pow(abs(a + 0.35)/0.25, 2.0)) + 0.55*exp(-pow(abs(a - 3.49)/0.25, 2.0)) + 0.55*exp(-pow(abs(a + 2.79)/0.25, 2.0));
     return r*0.42;
 }
 void main(){
