@@ -160,11 +160,19 @@ namespace HarvestSetup
             // false: no exception if the entry is already gone.
             Registry.LocalMachine.DeleteSubKeyTree(Paths.UninstallKey, false);
 
-            // The file running this code may sit inside the folder about
-            // to be removed. A detached helper removes it a few seconds
-            // after we exit.
+            // The dialog that asked for this step may run from the installed
+            // setup, which Windows then only allows renaming: like the .scr,
+            // it moves out of the folder and goes at next boot. A detached
+            // helper removes the folder a few seconds after we exit.
             if (Directory.Exists(Paths.AppDir))
             {
+                try { File.Delete(Paths.AppSetup); }
+                catch (Exception)
+                {
+                    string aside = Paths.AppDir + ".old-" + DateTime.Now.Ticks;
+                    File.Move(Paths.AppSetup, aside);
+                    Native.MoveFileEx(aside, null, 4 /*MOVEFILE_DELAY_UNTIL_REBOOT*/);
+                }
                 var psi = new ProcessStartInfo("cmd.exe",
                     "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Paths.AppDir + "\"");
                 psi.CreateNoWindow = true;
