@@ -82,16 +82,15 @@ namespace HarvestSaver
         /// <summary>Current scene, seconds into it, and the cross-fade amount towards the next scene.</summary>
         public void Timeline(double t, out int scene, out float local, out float blend)
         {
-            float per = sceneLen;
-            double q = t / per;
+            double q = t / sceneLen;
             // Modulo 3 wraps scene 2 back to the parade; t is assumed non-negative, since a
             // negative floor would give a negative scene index.
             scene = ((int)Math.Floor(q)) % 3;
-            local = (float)(t - Math.Floor(q) * per);
+            local = (float)(t - Math.Floor(q) * sceneLen);
             // Cross-fade covers the last TRANS seconds of each scene, so SceneSeconds must exceed
             // 4.5 or the fade never reaches zero. Example: with 30 s scenes, local 27.75 gives
             // Smooth(0.5) = 0.5.
-            blend = local > per - TRANS ? Smooth((local - (per - TRANS)) / TRANS) : 0f;
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
         public float[] Palette(double t)
         {
@@ -134,15 +133,15 @@ namespace HarvestSaver
                 // Mod wraps each figure along the column span so it re-enters on the far side; the
                 // per-rank hash offset keeps ranks out of step.
                 float along = Mod(c * sp + t * rate + Hash(r, 5) * span, span) - span / 2;
-                float y = (float)(t * (1.4 + 0.6 * Hash(r, 6)) + Hash(i, 8) * 3);
-                float amp = Math.Abs(Sin(Math.PI * y));
+                float gait = (float)(t * (1.4 + 0.6 * Hash(r, 6)) + Hash(i, 8) * 3);
+                float amp = Math.Abs(Sin(Math.PI * gait));
                 float off = (r - (ranks - 1) * 0.5f) * rankGap;
                 V3 p = fwd * along + side * off + new V3(0, 0.07f * amp, 0);
                 // Beat delayed by distance to the wandering sweeper, so the pulse spreads outward
                 // as a ripple at about 1.8 units per second.
                 float bt = Beat(t - (p - sweeper).Len * 0.55f);
                 p += new V3(0, 0, 0.30f * bt - 0.05f + 0.05f * Sin(t * 0.7 + i));
-                Q rot = Q.Axis(new V3(0, 0, 1), -0.18f * Cos(Math.PI * y))
+                Q rot = Q.Axis(new V3(0, 0, 1), -0.18f * Cos(Math.PI * gait))
                       * Q.Axis(new V3(0, 1, 0), 0.45f * Sin(t * 0.5 + i * 0.9))
                       * Q.Axis(new V3(1, 0, 0), 0.20f * Cos(t * 0.8 + i) - 0.40f * bt);
                 O[i].P = p; O[i].R = rot;
@@ -159,11 +158,11 @@ namespace HarvestSaver
             V3 center = new V3(0.3f * aspect * Sin(0.11 * t), 0.22f * Sin(0.153 * t + 1.0), 0);
             float sp = 0.36f * dens, rankGap = 0.52f;
             float reachX = ((float)Math.Sqrt(aspect * aspect + 1f) + 0.30f * aspect + 0.30f) / 0.5f;
-            float cone = pumpkin.Len;
+            float perimeter = pumpkin.Len;
             int nRank = (int)Math.Ceiling((reachX - rankGap) / sp) + 1;
             int n = 1;
             for (int r = 0; r < nRank; r++)
-                n += Math.Max(6, (int)Math.Round(cone * (rankGap + r * sp) / (0.25f * dens)));
+                n += Math.Max(6, (int)Math.Round(perimeter * (rankGap + r * sp) / (0.25f * dens)));
             Ensure(n);
             Pose[] O = toB ? b : a;
             float hb = Beat(t);
@@ -175,17 +174,17 @@ namespace HarvestSaver
             for (int r = 0; r < nRank; r++)
             {
                 float rank = rankGap + r * sp;
-                int count = Math.Max(6, (int)Math.Round(cone * rank / (0.25f * dens)));
+                int count = Math.Max(6, (int)Math.Round(perimeter * rank / (0.25f * dens)));
                 // Dividing by circumference keeps linear speed similar on all rings; alternate
                 // rings run in opposite directions.
-                float speed = (0.10f + 0.18f * Hash(r, 7)) / (cone * rank) * (r % 2 == 0 ? 1 : -1);
+                float speed = (0.10f + 0.18f * Hash(r, 7)) / (perimeter * rank) * (r % 2 == 0 ? 1 : -1);
                 float diroff = Hash(r, 11), bt = Beat(t - 0.08f * r), rad = rank * (1 + 0.03f * bt);
                 for (int j = 0; j < count; j++, idx++)
                 {
                     float phi;
-                    V3 step = pumpkin.At(diroff + speed * t + (float)j / count, out phi);
+                    V3 outline = pumpkin.At(diroff + speed * t + (float)j / count, out phi);
                     float amp = Math.Abs(Sin(t * 2.2 + j * 0.9 + r));
-                    O[idx].P = center + step * rad + new V3(0, 0.03f * amp, 0.07f * Sin(phi * 3 + t + j) + 0.25f * bt);
+                    O[idx].P = center + outline * rad + new V3(0, 0.03f * amp, 0.07f * Sin(phi * 3 + t + j) + 0.25f * bt);
                     // The yaw sign follows the ring's direction of travel.
                     O[idx].R = Q.Axis(new V3(0, 0, 1), 0.25f * Sin(phi + t))
                              * Q.Axis(new V3(0, 1, 0), (speed > 0 ? 0.5f : -0.5f) + 0.35f * Sin(t * 0.9 + j * 1.3 + r))
@@ -213,8 +212,8 @@ namespace HarvestSaver
             V3 lo = new V3(1.5f * cc, 0.72f * cs + 0.14f * Sin(3f * th + t * 0.8),
                            0.45f * cs + 0.2f * Cos(2f * th));
             float ph;
-            V3 person = hand.At(th / (float)(2 * Math.PI), out ph);
-            V3 hp = new V3(person.X, person.Y, 0.2f * Sin(2f * th));
+            V3 onHand = hand.At(th / (float)(2 * Math.PI), out ph);
+            V3 hp = new V3(onHand.X, onHand.Y, 0.2f * Sin(2f * th));
             V3 p = V3.Lerp(lo, hp, morph);
             Q tilt = Q.Axis(new V3(0.3f, 1, 0.1f), 0.30f * Sin(t * 0.21) * (1 - 0.6f * morph))
                    * Q.Axis(new V3(1, 0, 0), 0.22f * Sin(t * 0.17 + 1.0) * (1 - 0.6f * morph));
@@ -237,8 +236,8 @@ namespace HarvestSaver
             Ensure(n);
             Pose[] O = toB ? b : a;
             // Figures are assigned to the three roles round-robin and keep them all cycle.
-            int T = (n + 3 - 1) / 3;
-            float cy = Mod(lt, CYC), mO = Morph(cy);
+            int perRole = (n + 3 - 1) / 3;
+            float cy = Mod(lt, CYC), morph = Morph(cy);
             float md = (float)Math.Sqrt(aspect * aspect + H * H);
             for (int i = 0; i < n; i++)
             {
@@ -260,12 +259,12 @@ namespace HarvestSaver
                 rest.A = 0;
 
                 int assign = i % 3;
-                float uu = (float)(i / 3) / T;
+                float uu = (float)(i / 3) / perRole;
                 float th = (float)(uu * 2 * Math.PI + t * 0.2f);
-                V3 lp = Loop(th, mO, t);
+                V3 lp = Loop(th, morph, t);
                 // A small finite step along the loop gives the travel direction used for
                 // orientation and the ring offsets.
-                V3 ahead = Loop(th + 0.01f, mO, t) - lp;
+                V3 ahead = Loop(th + 0.01f, morph, t) - lp;
                 V3 d = ahead.Norm;
                 V3 e1 = V3.Cross(d, new V3(0, 0, 1)).Norm, e2 = V3.Cross(d, e1);
                 if (assign < 2)
@@ -273,12 +272,12 @@ namespace HarvestSaver
                     float sw = th * 7f + t * 1.3f + assign * 3.14159f;
                     // Roles 0 and 1 spiral around the loop in opposite phase; the spiral tightens
                     // as the morph to the hand completes.
-                    lp += (e1 * Cos(sw) + e2 * Sin(sw)) * (0.19f - 0.15f * mO);
+                    lp += (e1 * Cos(sw) + e2 * Sin(sw)) * (0.19f - 0.15f * morph);
                 }
                 Pose land = new Pose();
                 land.P = new V3(lp.X * 1.05f, lp.Y, lp.Z - 0.15f);
                 land.R = Q.Look(ahead) * Q.Axis(new V3(0, 0, 1), t * 1.5f + i);
-                land.S = (assign < 2 ? 0.12f : 0.105f) * (1 - 0.25f * mO) / dens;
+                land.S = (assign < 2 ? 0.12f : 0.105f) * (1 - 0.25f * morph) / dens;
                 land.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4f - t * 2.5 + assign), 4);
                 land.A = 0;
 
@@ -421,8 +420,8 @@ namespace HarvestSaver
         {
             // Curves are static and built once; later instances reuse them.
             if (pumpkin != null) return;
-            pumpkin = new Curve(th => PumpkinR(th), 1.1789473f, 0.9263158f, 0f);
-            hand = new Curve(th => HandR(th), HS, HS, HOY);
+            pumpkin = new Curve(PumpkinR, 1.1789473f, 0.9263158f, 0f);
+            hand = new Curve(HandR, HS, HS, HOY);
         }
         // Pumpkin outline: four shallow lobes with a small notch at the top.
         public static double PumpkinR(double th)
