@@ -1,9 +1,5 @@
 using System;
-using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.Reflection;
-using System.Windows.Forms;
 
 [assembly: System.Reflection.AssemblyTitle("HarvestGathering")]
 [assembly: System.Reflection.AssemblyVersion("1.0.0.0")]

@@ -5,7 +5,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Reflection;
 using System.ComponentModel;
-using System.Security.Principal;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
